@@ -4,7 +4,6 @@ using System.Reflection;
 using BepInEx.Configuration;
 using GameNetcodeStuff;
 using LethalLib.Modules;
-using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Rendering;
@@ -329,6 +328,8 @@ namespace ShipMedbay
 
         internal static void StateChanged(MedState old, MedState s)
         {
+            // Every state change ends here, so the pod follows the spot: built, rebuilt or gone.
+            if (s.HasSpot) Check(); else Remove();
         }
 
         internal static void Denied(string why)

@@ -1,5 +1,5 @@
 using System;
-using BepInEx.Bootstrapping;
+using BepInEx.Bootstrap;
 using GameNetcodeStuff;
 using Unity.Collections;
 using Unity.Netcode;

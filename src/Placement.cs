@@ -125,9 +125,10 @@ namespace ShipMedbay
             // turned back to world space here.
             var n = elevator.TransformDirection(s.Normal).normalized;
             // The pod stands 0.53 m out from its wall, so this origin, 0.5 m back from it, sits
-            // about 0.03 m off the wall. The wall must stay within 0.12 m of it.
+            // about 0.03 m off the wall. The wall must stay within 0.12 m of it. The ray starts
+            // inside the pod's back panel, which a ray can't hit from inside.
             var origin = elevator.TransformPoint(s.Pos) + Vector3.up * 1.2f + n * -0.5f;
-            if (!Physics.Raycast(origin + n * 0.3f, -n, out var h, 0.6f, Walls, QueryTriggerInteraction.Ignore)) return false;
+            if (!Physics.Raycast(origin + n * 0.05f, -n, out var h, 0.6f, Walls, QueryTriggerInteraction.Ignore)) return false;
             // A ray that hits the pod's own collider has not found the wall.
             if (Medbay.IsOurs(h.collider.transform)) return false;
             return Mathf.Abs(Vector3.Dot(h.point - origin, n)) < 0.12f;
