@@ -4,7 +4,11 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Threading;
+using System.Linq;
 using BepInEx;
+using BepInEx.Bootstrap;
+using LethalLib.Modules;
+using ModMenu;
 using Example;
 using UnityEngine;
 
@@ -15,7 +19,12 @@ int port = args.Length > 1 ? int.Parse(args[1]) : 7777;
 Paths.ConfigPath = Path.Combine(Environment.CurrentDirectory, "BepInEx", host ? "config" : "config-client");
 var ship = Ship.Build(host ? 0 : 1);
 Ship.Load();
+var config = Chainloader.PluginInfos["shipmedbay"].Instance.Config;
+Console.WriteLine($"example: {config.ConfigFilePath} holds {config.Entries.Count()} settings; the store sells "
+    + string.Join(", ", Unlockables.Registered.Select(u => $"the {u.unlockableName} for ${u.shopSelectionNode.itemCost}"))
+    + $"; Mod Menu has {MenuApi.Rows.Count} rows");
 if (host) ship.Net.StartHost(port); else ship.Net.StartClient(port);
+Engine.Step(0f);
 Console.WriteLine($"example: {(host ? "host" : "client")} on port {port}, local player {(host ? 0 : 1)}");
 
 var lines = new BlockingCollection<string>();

@@ -43,7 +43,7 @@ namespace ShipMedbay
             Hooks.Init();
             // MenuHooks keeps the menu's types out of this method, so the plug-in starts without it.
             if (Chainloader.PluginInfos.ContainsKey(MenuHooks.ModMenuGuid)) MenuHooks.Register();
-            Log.LogInfo("Ship Medbay: loaded.");
+            Log.LogInfo($"Ship Medbay: loaded, with {Art.Meshes.Count} meshes.");
         }
 
         private void Update()

@@ -29,6 +29,8 @@ namespace Tests
             Engine.Reset();
             Chainloader.PluginInfos.Clear();
             MenuApi.Rows.Clear();
+            // A process loads the plug-in once; here each test loads it again.
+            typeof(Hooks).GetField("_hull", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
             Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "medbay-tests", Guid.NewGuid().ToString("N"));
             if (config != null) { Directory.CreateDirectory(Paths.ConfigPath); File.WriteAllText(Cfg, config); }
             Ship = Ship.Build(host ? 0 : 1);
@@ -42,6 +44,8 @@ namespace Tests
         public MedState S => Host.State;
         public Transform Pod => GameObject.Find("ShipMedbay.Pod")?.transform;
         public InteractTrigger Console_ => Pod.GetComponentsInChildren<InteractTrigger>(false).Single();
+
+        public static void Near(Vector3 want, Vector3 got) => Assert.True((want - got).magnitude < 1e-3f, $"{want} != {got}");
 
         /// <summary>Frames of 20 ms, in simulated time.</summary>
         public void Wait(float seconds) { for (float t = 0; t < seconds; t += 0.02f) Engine.Step(0.02f); }
