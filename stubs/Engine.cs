@@ -174,12 +174,11 @@ namespace UnityEngine
             foreach (var o in doomed) o.Kill();
         }
 
-        /// <summary>A fresh world: every object goes at once and the clock restarts.</summary>
+        /// <summary>A fresh world: every object goes at once. The clock runs on, as it does for a process.</summary>
         public static void Reset()
         {
             foreach (var g in Objects.ToList()) g.Kill();
             Objects.Clear(); Doomed.Clear();
-            Time.time = 0f; Time.deltaTime = 0f;
         }
 
         internal static void Doom(Object o) { if (o != null && !Doomed.Contains(o)) Doomed.Add(o); }
