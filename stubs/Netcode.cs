@@ -104,6 +104,7 @@ namespace Unity.Netcode
                     while (true)
                     {
                         var c = _listener.AcceptTcpClient();
+                        c.NoDelay = true;
                         ulong id = (ulong)Interlocked.Increment(ref _nextId);
                         var s = c.GetStream();
                         _links[id] = s;
@@ -118,7 +119,7 @@ namespace Unity.Netcode
 
         public void StartClient(int port)
         {
-            _server = new TcpClient();
+            _server = new TcpClient { NoDelay = true };
             _server.Connect(IPAddress.Loopback, port);
             Begin(false, ulong.MaxValue);
             _links[ServerClientId] = _server.GetStream();
@@ -153,10 +154,13 @@ namespace Unity.Netcode
             }) { IsBackground = true }.Start();
         }
 
+        /// <summary>A message goes out in one piece, so the link doesn't hold back its tail.</summary>
         private static void Write(Stream s, string name, byte[] data)
         {
-            var w = new BinaryWriter(s);
-            lock (s) { w.Write(name); w.Write(data.Length); w.Write(data); w.Flush(); }
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms);
+            w.Write(name); w.Write(data.Length); w.Write(data);
+            lock (s) s.Write(ms.GetBuffer(), 0, (int)ms.Length);
         }
 
         /// <summary>A message to this peer itself is handled in the next frame; to an unknown peer it is dropped.</summary>

@@ -83,10 +83,13 @@ namespace Tests
             w.Wait(0.5f);
             Assert.Equal(0.12f, glass.GetColor("_BaseColor").a, 3);
 
-            w.Run("hurt 0 60");
+            w.Run("set HealSeconds 10", "hurt 0 60");
             w.Wait(1.5f);
             Assert.Equal(MedState.Healing, w.S.Mode);
-            Assert.True(w.Pod.Find("Ring").localPosition.y < 2.2f);
+            // The ring sweeps down and back up within 2.8 s.
+            float lowest = 3f;
+            for (int i = 0; i < 140; i++) { w.Wait(0.02f); lowest = Mathf.Min(lowest, w.Pod.Find("Ring").localPosition.y); }
+            Assert.InRange(lowest, 0.3f, 0.6f);
             Assert.NotEqual(idleGlow.b, glow.GetColor("_UnlitColor").b);
             Assert.True(glass.GetColor("_BaseColor").a > 0.5f);
             Assert.True(w.Pod.Find("Ring").GetComponent<AudioSource>().isPlaying);

@@ -47,8 +47,14 @@ namespace Tests
 
         public static void Near(Vector3 want, Vector3 got) => Assert.True((want - got).magnitude < 1e-3f, $"{want} != {got}");
 
+        /// <summary>Real time each frame takes, so that messages over the link arrive between frames.</summary>
+        public int FrameMs;
+
         /// <summary>Frames of 20 ms, in simulated time.</summary>
-        public void Wait(float seconds) { for (float t = 0; t < seconds; t += 0.02f) Engine.Step(0.02f); }
+        public void Wait(float seconds)
+        {
+            for (float t = 0; t < seconds; t += 0.02f) { Engine.Step(0.02f); if (FrameMs > 0) System.Threading.Thread.Sleep(FrameMs); }
+        }
 
         public string Run(params string[] commands) => string.Join("\n", commands.Select(c => Ship.Run(c)));
 
