@@ -119,8 +119,12 @@ namespace Unity.Netcode
 
         public void StartClient(int port)
         {
-            _server = new TcpClient { NoDelay = true };
-            _server.Connect(IPAddress.Loopback, port);
+            // A host that is still starting gets five seconds to listen, as a connect timeout would.
+            for (int tries = 50; ; tries--)
+            {
+                try { _server = new TcpClient { NoDelay = true }; _server.Connect(IPAddress.Loopback, port); break; }
+                catch (SocketException) when (tries > 0) { Thread.Sleep(100); }
+            }
             Begin(false, ulong.MaxValue);
             _links[ServerClientId] = _server.GetStream();
             Read(ServerClientId, _server.GetStream());
