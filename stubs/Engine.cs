@@ -230,7 +230,7 @@ namespace UnityEngine
         internal readonly List<Component> Components = new List<Component>();
         public int layer;
         public string tag = "Untagged";
-        public bool activeSelf { get; private set; } = true;
+        public bool activeSelf = true;
         public Transform transform { get; }
 
         public GameObject(string name)
@@ -242,7 +242,6 @@ namespace UnityEngine
 
         public GameObject gameObject => this;
         public bool activeInHierarchy => !destroyed && activeSelf && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool on) { activeSelf = on; }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -614,13 +613,11 @@ namespace UnityEngine
         public bool HasProperty(string p) => shader.Properties.Contains(p);
         public void EnableKeyword(string k) => _keywords.Add(k);
         public void DisableKeyword(string k) => _keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
         public void SetFloat(string p, float v) => _values[p] = v;
         public void SetColor(string p, Color v) => _values[p] = v;
         public void SetTexture(string p, Texture v) => _values[p] = v;
         public float GetFloat(string p) => _values.TryGetValue(p, out var v) ? (float)v : 0f;
         public Color GetColor(string p) => _values.TryGetValue(p, out var v) ? (Color)v : default;
-        public Texture GetTexture(string p) => _values.TryGetValue(p, out var v) ? (Texture)v : null;
     }
 
     // --- audio ---------------------------------------------------------------------------
@@ -637,7 +634,6 @@ namespace UnityEngine
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
 
         public bool SetData(float[] data, int offset) { Array.Copy(data, 0, _data, offset, Math.Min(data.Length, _data.Length - offset)); return true; }
-        public bool GetData(float[] data, int offset) { Array.Copy(_data, offset, data, 0, Math.Min(data.Length, _data.Length - offset)); return true; }
     }
 
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }

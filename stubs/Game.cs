@@ -29,7 +29,7 @@ public class UnlockablesList
 public class UnlockableItem
 {
     public string unlockableName;
-    public bool hasBeenUnlockedByPlayer, alwaysInStock, IsPlaceable;
+    public bool hasBeenUnlockedByPlayer, alwaysInStock;
     /// <summary>The store's page for it: its price. The info page is shown by the terminal's info command.</summary>
     public TerminalNode shopSelectionNode, infoNode;
 }
@@ -98,7 +98,7 @@ public class InteractTrigger : MonoBehaviour
     public Sprite hoverIcon;
     public bool interactable = true, oneHandedItemAllowed, twoHandedItemAllowed, holdInteraction, interactCooldown;
     public float cooldownTime;
-    public InteractEvent onInteract, onInteractEarly, onStopInteract, onCancelAnimation;
+    public InteractEvent onInteract, onInteractEarly, onStopInteract;
 
     /// <summary>A press runs onInteract only while the trigger is interactable.</summary>
     public bool Interact(PlayerControllerB player)
