@@ -3,8 +3,8 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.Threading;
 using System.Linq;
+using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
 using LethalLib.Modules;
@@ -19,7 +19,7 @@ int port = args.Length > 1 ? int.Parse(args[1]) : 7777;
 Paths.ConfigPath = Path.Combine(Environment.CurrentDirectory, "BepInEx", host ? "config" : "config-client");
 var ship = Ship.Build(host ? 0 : 1);
 Ship.Load();
-var config = Chainloader.PluginInfos["shipmedbay"].Instance.Config;
+var config = Chainloader.PluginInfos[ShipMedbay.Plugin.Guid].Instance.Config;
 Console.WriteLine($"example: {config.ConfigFilePath} holds {config.Entries.Count()} settings; the store sells "
     + string.Join(", ", Unlockables.Registered.Select(u => $"the {u.unlockableName} for ${u.shopSelectionNode.itemCost}"))
     + $"; Mod Menu has {MenuApi.Rows.Count} rows");
