@@ -151,6 +151,13 @@ namespace UnityEngine
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
         public void Expand(float amount) { extents += Vector3.one * (amount * 0.5f); }
+        internal static Bounds Around(IEnumerable<Vector3> points)
+        {
+            var lo = points.Aggregate((a, b) => new Vector3(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z)));
+            var hi = points.Aggregate((a, b) => new Vector3(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z)));
+            return new Bounds((lo + hi) * 0.5f, hi - lo);
+        }
+
         public bool Contains(Vector3 p) =>
             p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
     }
@@ -505,10 +512,7 @@ namespace UnityEngine
 
         public void RecalculateBounds()
         {
-            if (_vertices.Length == 0) { bounds = default; return; }
-            var lo = _vertices.Aggregate((a, b) => new Vector3(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z)));
-            var hi = _vertices.Aggregate((a, b) => new Vector3(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z)));
-            bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
+            bounds = _vertices.Length == 0 ? default : Bounds.Around(_vertices);
         }
 
         /// <summary>Tangents only shade; nothing is drawn here.</summary>
@@ -542,9 +546,7 @@ namespace UnityEngine
                 var corners = new List<Vector3>();
                 foreach (int sx in new[] { -1, 1 }) foreach (int sy in new[] { -1, 1 }) foreach (int sz in new[] { -1, 1 })
                     corners.Add(transform.TransformPoint(m.bounds.center + Vector3.Scale(m.bounds.extents, new Vector3(sx, sy, sz))));
-                var lo = corners.Aggregate((a, b) => new Vector3(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z)));
-                var hi = corners.Aggregate((a, b) => new Vector3(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z)));
-                return new Bounds((lo + hi) * 0.5f, hi - lo);
+                return Bounds.Around(corners);
             }
         }
     }
