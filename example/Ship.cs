@@ -113,6 +113,7 @@ namespace Example
         }
 
         private static Transform Pod => GameObject.Find("ShipMedbay.Pod")?.transform;
+        private static InteractTrigger Console => Pod?.GetComponentsInChildren<InteractTrigger>(false).FirstOrDefault();
 
         /// <summary>Runs one of the world's commands (all but wait) and returns what it prints.</summary>
         public string Run(string line)
@@ -136,15 +137,15 @@ namespace Example
                 case "drag":
                     var body = Players[P(1)].deadBody;
                     if (body == null) return Players[P(1)].playerUsername + " has no body";
-                    var to = w.Length > 2 && w[2] == "pod" ? Pod : null;
-                    if (to == null && w.Length > 2 && w[2] == "pod") return "there is no pod";
+                    bool toPod = w.Length > 2 && w[2] == "pod";
+                    var to = toPod ? Pod : null;
+                    if (toPod && to == null) return "there is no pod";
                     for (int i = 0; i < body.bodyParts.Length; i++)
                         body.bodyParts[i].position = to != null ? to.TransformPoint(new Vector3(0.1f * (i % 3 - 1), 0.1f + 0.15f * (i % 6), 0)) : new Vector3(F(2), F(3), F(4));
                     return Players[P(1)].playerUsername + "'s body was moved";
                 case "press":
-                    var console = Pod?.GetComponentsInChildren<InteractTrigger>(false).FirstOrDefault();
-                    if (console == null) return "there is no pod";
-                    return console.Interact(GameNetworkManager.Instance.localPlayerController) ? "pressed the console" : "the console doesn't respond";
+                    if (Console == null) return "there is no pod";
+                    return Console.Interact(GameNetworkManager.Instance.localPlayerController) ? "pressed the console" : "the console doesn't respond";
                 case "phase":
                     Round.inShipPhase = w[1] == "orbit";
                     Round.shipIsLeaving = w[1] == "leave";
@@ -165,7 +166,7 @@ namespace Example
             foreach (var p in Players)
                 text += $"\nplayer {Array.IndexOf(Players, p)} {p.playerUsername}: {p.health} HP, {(p.isPlayerDead ? "dead" : "alive")}, at {Elevator.InverseTransformPoint(p.transform.position)}";
             text += "\ncredits " + Terminal.groupCredits;
-            var console = Pod?.GetComponentsInChildren<InteractTrigger>(false).FirstOrDefault();
+            var console = Console;
             text += Pod == null ? "\npod: not built" : $"\npod: built at {Elevator.InverseTransformPoint(Pod.position)} facing {Elevator.InverseTransformDirection(Pod.forward)}";
             if (console != null) text += $"\nconsole: \"{console.hoverTip}\"{(console.interactable ? " (press E)" : "")}";
             return text;
