@@ -421,8 +421,8 @@ namespace ShipMedbay
 
             // The glass clears while a living player stands near the idle pod.
             bool closing = false;
-            // Only while idle; during a visit the glass closes.
-            if (s.Mode == Idle)
+            // Only while idle and built; during a visit the glass closes.
+            if (s.Mode == Idle && Built)
                 foreach (PlayerControllerB p in StartOfRound.Instance.allPlayerScripts)
                     if (p != null && p.isPlayerControlled && !p.isPlayerDead && Near(p.transform.position))
                     { closing = true; break; }

@@ -56,7 +56,7 @@ namespace ShipMedbay
                 Host.Tick();
                 if (Time.time >= _nextSecond) { _nextSecond = Time.time + 1f; Host.Second(); }
             }
-            if (Medbay.Built) Medbay.Tick();
+            Medbay.Tick();
         }
 
         /// <summary>Only while VerboseLog is on.</summary>

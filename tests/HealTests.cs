@@ -23,6 +23,20 @@ namespace Tests
         }
 
         [Fact]
+        public void APlayerOnTheSpotOfAPodNotYetBuiltStillAsksForAHeal()
+        {
+            // Without its frame mesh the pod is never built, but the spot is chosen.
+            using var w = new World();
+            Art.Meshes.Remove("Frame");
+            w.Run("credits 1000", "buy", "phase land", "hurt 0 60");
+            w.Wait(1.1f);
+            Assert.True(w.S.HasSpot && !Medbay.Built);
+            w.P(0).transform.position = w.Round.elevatorTransform.TransformPoint(w.S.Pos);
+            w.Wait(1f);
+            Assert.Equal(MedState.Healing, w.S.Mode);
+        }
+
+        [Fact]
         public void TheFreeHealGoesFirstThenHealsAreChargedAndCheckedAgainAtTheEnd()
         {
             using var w = new World().Ready();
