@@ -112,7 +112,7 @@ namespace Example
             Chainloader.Load(plugins.Where(t => t != null).ToArray());
         }
 
-        private static Transform Pod => GameObject.Find("ShipMedbay.Pod")?.transform;
+        public static Transform Pod => GameObject.Find("ShipMedbay.Pod")?.transform;
         private static InteractTrigger Console => Pod?.GetComponentsInChildren<InteractTrigger>(false).FirstOrDefault();
 
         /// <summary>Runs one of the world's commands (all but wait) and returns what it prints.</summary>

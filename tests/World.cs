@@ -42,7 +42,7 @@ namespace Tests
         public StartOfRound Round => Ship.Round;
         public GameNetcodeStuff.PlayerControllerB P(int i) => Ship.Players[i];
         public MedState S => Host.State;
-        public Transform Pod => GameObject.Find("ShipMedbay.Pod")?.transform;
+        public Transform Pod => Ship.Pod;
         public InteractTrigger Console_ => Pod.GetComponentsInChildren<InteractTrigger>(false).Single();
 
         public static void Near(Vector3 want, Vector3 got) => Assert.True((want - got).magnitude < 1e-3f, $"{want} != {got}");
