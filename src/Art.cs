@@ -92,7 +92,7 @@ namespace ShipMedbay
             var uv = frame.uv;
             // The glass cell is the uv square from 0.25 to 0.5 on both axes. A triangle counts as
             // glass only if all three corners lie in it.
-            bool InCell(int n) { return uv[n].x >= RingLow && uv[n].x <= 0.5f && uv[n].y >= RingLow && uv[n].y <= 0.5f; }
+            bool InCell(int n) { return uv[n].x >= 0.25f && uv[n].x <= 0.5f && uv[n].y >= 0.25f && uv[n].y <= 0.5f; }
             var t = frame.triangles;
             var keep = new List<int>(t.Length); var glass = new List<int>();
             for (int i = 0; i < t.Length; i += 3)
