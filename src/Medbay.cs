@@ -47,7 +47,7 @@ namespace ShipMedbay
         /// Rest height of the ring. Build and Tick use the same 2.35, which is also the ceiling
         /// InPod uses for a body.
         /// </summary>
-        private static float _ringY = 2.35f;
+        private static float _ringY = Art.RingHigh;
         private static float _inPodFor;
         private static float _glow;
         /// <summary>
@@ -97,7 +97,7 @@ namespace ShipMedbay
             _fx = null;
             _console = null;
             // A rebuilt pod then sees a running visit as a change and starts its hum again.
-            _shownMode = 0;
+            _shownMode = Idle;
             _shownSubject = -1;
             _tip = null;
         }
@@ -144,7 +144,7 @@ namespace ShipMedbay
 
             // A rebuilt pod starts closed, with the ring at the top.
             _seal = 1f;
-            _ringY = 2.35f;
+            _ringY = Art.RingHigh;
             // The ring has its own transform so Tick can move it; RingGlow is parented to it and
             // follows.
             _ring = Part("Ring", Root.transform, new Vector3(0, _ringY, 0), body);
@@ -160,7 +160,7 @@ namespace ShipMedbay
             {
                 // For side 1: a 0.44 and b 0.60 give centre x 0.52 and width 0.16. The inner face
                 // at 0.44 matches InPod's half-width, and z runs from -0.41 to 0.50.
-                float a = side * 0.44f, b = side * 0.60f;
+                float a = side * Art.InnerHalf, b = side * Art.HalfWidth;
                 Solid(side < 0 ? "WallR" : "WallL", layer,
                     new Vector3((a + b) * 0.5f, height * 0.5f, 0.045f), new Vector3(Mathf.Abs(b - a), height, 0.91f));
             }
@@ -182,7 +182,7 @@ namespace ShipMedbay
             _fx = Audio(Root.transform.Find("Frame").gameObject, 2.0f, 25f);
 
             // The first Tick after a build then reacts to whatever visit is running.
-            _shownMode = 0;
+            _shownMode = Idle;
             _shownSubject = -1;
             _tip = null;
             _glow = 0f;
@@ -282,8 +282,8 @@ namespace ShipMedbay
             Vector3 rel = Quaternion.Inverse(Quaternion.LookRotation(e.TransformDirection(s.Normal), Vector3.up)) * (world - e.TransformPoint(s.Pos));
             // Margin widens the sides by half its value and the front by its full value, never the
             // back. Margin 0.3 gives a half-width of 0.59.
-            if (Mathf.Abs(rel.x) > 0.44f + margin * 0.5f) return false;
-            if (rel.z < -0.51f || rel.z > 0.50f + margin) return false;
+            if (Mathf.Abs(rel.x) > Art.InnerHalf + margin * 0.5f) return false;
+            if (rel.z < -0.51f || rel.z > Art.Front + margin) return false;
             // Feet count from -0.40 to 1.0, anything else up to 2.35.
             return feet ? rel.y > -0.40f && rel.y < 1.0f : rel.y > -0.40f && rel.y < 2.35f;
         }
@@ -393,13 +393,13 @@ namespace ShipMedbay
 
             // During a visit the ring sweeps between the top and the bottom; it eases
             // towards its target rather than snapping.
-            float target = 2.35f;
+            float target = Art.RingHigh;
             if (s.Mode != Idle)
             {
                 // One sweep down takes 1.4 s and a full cycle 2.8 s; SmoothStep slows it at both
                 // ends.
                 float t = Mathf.PingPong(Time.time / 1.4f, 1f);
-                target = Mathf.Lerp(2.35f, s.Mode == Reviving ? 0.25f : 0.35f, Mathf.SmoothStep(0f, 1f, t));
+                target = Mathf.Lerp(Art.RingHigh, s.Mode == Reviving ? Art.RingLow : 0.35f, Mathf.SmoothStep(0f, 1f, t));
             }
             // Frame-rate independent easing. At 60 fps k is about 0.064 idle and 0.28 during a
             // visit, half-lives of about 0.17 s and 0.035 s.
