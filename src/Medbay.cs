@@ -420,14 +420,14 @@ namespace ShipMedbay
             SetUnlit(_ringGlowMat, col * (s.Mode == Idle ? 0.6f : 1.6f) * (1f + _glow));
 
             // The glass clears while a living player stands near the idle pod.
-            bool closing = false;
+            bool clearing = false;
             // Only while idle and built; during a visit the glass closes.
             if (s.Mode == Idle && Built)
                 foreach (PlayerControllerB p in StartOfRound.Instance.allPlayerScripts)
                     if (p != null && p.isPlayerControlled && !p.isPlayerDead && Near(p.transform.position))
-                    { closing = true; break; }
+                    { clearing = true; break; }
             // It clears from 1 to 0.12 in about 0.29 s and closes again in about 0.73 s.
-            _seal = Mathf.MoveTowards(_seal, closing ? 0.12f : 1f, Time.deltaTime * (closing ? 3f : 1.2f));
+            _seal = Mathf.MoveTowards(_seal, clearing ? 0.12f : 1f, Time.deltaTime * (clearing ? 3f : 1.2f));
             if (_glassMat != null) _glassMat.SetColor("_BaseColor", new Color(1f, 1f, 1f, _seal));
 
             // A hurt local player who stays in the pod for a moment asks for a visit,
