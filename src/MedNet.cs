@@ -203,9 +203,9 @@ namespace ShipMedbay
             if (sor == null) return;
             var who = PlayerOf(sender);
 
-            // Command 3 cancels, but only for the patient of a running heal. Anything else is
-            // ignored without a reply.
-            if (cmd == 3)
+            // A cancel counts only for the patient of a running heal. Anything else is ignored
+            // without a reply.
+            if (cmd == Net.ReqCancel)
             {
                 if (s.Mode == MedState.Healing && who != null && s.Subject == Index(who)) Stop(null);
                 return;
@@ -219,7 +219,7 @@ namespace ShipMedbay
             // Unknown senders get no reply.
             if (who == null) return;
 
-            if (cmd == 1)
+            if (cmd == Net.ReqHeal)
             {
                 if (who.isPlayerDead || !who.isPlayerControlled) return;
                 if (!Medbay.InPod(who.transform.position, 0.35f, true)) { Net.Deny(sender, "Step right into the pod to be healed."); return; }
@@ -232,7 +232,7 @@ namespace ShipMedbay
                 }
                 Begin(sender, MedState.Healing, Index(who), Plugin.HealSeconds.Value);
             }
-            else if (cmd == 2)
+            else if (cmd == Net.ReqRevive)
             {
                 var m = Player(target);
                 if (m == null || !m.isPlayerDead) { Net.Deny(sender, "There's no one to revive."); return; }
