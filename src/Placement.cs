@@ -127,7 +127,7 @@ namespace ShipMedbay
             // The pod stands 0.53 m out from its wall, so this origin, 0.5 m back from it, sits
             // about 0.03 m off the wall. The wall must stay within 0.12 m of it. The ray starts
             // inside the pod's back panel, which a ray can't hit from inside.
-            var origin = elevator.TransformPoint(s.Pos) + Vector3.up * 1.2f + n * -0.5f;
+            var origin = elevator.TransformPoint(s.Pos) + Vector3.up * 1.2f + n * Art.Back;
             if (!Physics.Raycast(origin + n * 0.05f, -n, out var h, 0.6f, Walls, QueryTriggerInteraction.Ignore)) return false;
             // A ray that hits the pod's own collider has not found the wall.
             if (Medbay.IsOurs(h.collider.transform)) return false;
@@ -222,7 +222,7 @@ namespace ShipMedbay
             float halfW = 0.65f;
             // The relaxed pass accepts a lower height, which only eases the wall and footprint
             // checks.
-            float podH = strict ? 2.84f : 2.5f;   // the pod's height
+            float podH = strict ? Art.Height : 2.5f;   // the pod's height
 
             int tried = 0, fail = 0, notFlat = 0, blocked = 0, crowded = 0; string crowd = "";
             // The elevator's four horizontal axes, flattened, are the directions walls are looked
@@ -259,7 +259,7 @@ namespace ShipMedbay
                     if (!WallBehind(p, face, rot, walls, podH) || !FloorUnder(p, rot, level, walls)) { notFlat++; continue; }
 
                     // its footprint, its body, and the strip it needs in front
-                    var centreP = p + rot * new Vector3(-0.049999982f, podH * 0.5f + 0.04f, 0.02f);
+                    var centreP = p + rot * new Vector3((Art.HalfWidth - Art.ConsoleOut) * 0.5f, podH * 0.5f + 0.04f, 0.02f);
                     var foot = new Vector3(halfW + 0.02f, podH * 0.5f - 0.04f, 0.48f);
                     if (Hits(centreP, foot, rot, obst)) { blocked++; continue; }
                     var body = p + rot * new Vector3(0, 1.0f, 0.5f + (strict ? 0.5f : 0.35f));
