@@ -113,7 +113,7 @@ namespace Example
         }
 
         public static Transform Pod => GameObject.Find("ShipMedbay.Pod")?.transform;
-        private static InteractTrigger Console => Pod?.GetComponentsInChildren<InteractTrigger>(false).FirstOrDefault();
+        public static InteractTrigger Console => Pod?.GetComponentsInChildren<InteractTrigger>(false).SingleOrDefault();
 
         /// <summary>Runs one of the world's commands (all but wait) and returns what it prints.</summary>
         public string Run(string line)

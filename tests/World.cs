@@ -43,7 +43,7 @@ namespace Tests
         public GameNetcodeStuff.PlayerControllerB P(int i) => Ship.Players[i];
         public MedState S => Host.State;
         public Transform Pod => Ship.Pod;
-        public InteractTrigger Console_ => Pod.GetComponentsInChildren<InteractTrigger>(false).Single();
+        public InteractTrigger Console_ => Ship.Console;
 
         public static void Near(Vector3 want, Vector3 got) => Assert.True((want - got).magnitude < 1e-3f, $"{want} != {got}");
 
